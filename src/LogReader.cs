@@ -259,6 +259,9 @@ namespace AppAccessLog
                         CreateTxnLogFileEntry(logfile, AF_URL_LOG);
                         break;
                     case Log.Type.FILE:
+                    case Log.Type.ISE1_TXN_LOG:
+                    case Log.Type.ISE2_TXN_LOG:
+                    case Log.Type.ISE3_TXN_LOG:
                         CreateLogFileEntry(logfile);
                         break;
                 }
@@ -453,7 +456,7 @@ namespace AppAccessLog
             StartMonitorEvents(EventQueueDict);
 
             // Watch for file changes
-            StartMonitorFiles();
+            remonitor = StartMonitorFiles();
         }
 
         private void CreateLogFile(LogUpload log_upload, string log_filename)

@@ -118,7 +118,13 @@ namespace dorvofen
 			[global::ProtoBuf.ProtoEnum(Name = @"AFSQL", Value = 51)]
 			AFSQL = 51,
 			[global::ProtoBuf.ProtoEnum(Name = @"AFURL", Value = 52)]
-			AFURL = 52
+			AFURL = 52,
+			[global::ProtoBuf.ProtoEnum(Name = @"ISE1_TXN_LOG", Value = 100)]
+			ISE1_TXN_LOG = 100,
+			[global::ProtoBuf.ProtoEnum(Name = @"ISE2_TXN_LOG", Value = 101)]
+			ISE2_TXN_LOG = 101,
+			[global::ProtoBuf.ProtoEnum(Name = @"ISE3_TXN_LOG", Value = 102)]
+			ISE3_TXN_LOG = 102
 		}
 
 	}
