@@ -53,7 +53,8 @@ namespace AppAccessLog.Tests
                     File.WriteAllText(Logs("ise1.log"), "old\n");
                     WriteConfig(Home + "conf/scilog_log.conf",
                         new Log(1, 10, Log.Type.FILE) { source = Logs("app*.log"), filter = "keep" },
-                        new Log(2, 10, Log.Type.ISE1_TXN_LOG) { source = Logs("ise1.log") });
+                        new Log(2, 10, Log.Type.ISE1_TXN_LOG) { source = Logs("ise1.log") },
+                        new Log(3, 10, Log.Type.AFEVENT));
                     reader = new LogReader();
                     Assert.True(reader.Success);
                 }
