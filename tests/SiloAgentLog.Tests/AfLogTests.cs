@@ -12,7 +12,7 @@ namespace AppAccessLog.Tests
         {
             Assert.True(Agent.Reader.Success);
             string path = Agent.AfEventLog;
-            File.AppendAllText(path, "af one\naf two\n");
+            Agent.Append(path, "af one\naf two\n");
             var queue = new ConcurrentQueue<LogEvent>();
             var watcher = new DirectoryFileChangeWatcher();
             watcher.AddRunTimeFileEntry(path, "", false, queue, Log.Type.AFEVENT);

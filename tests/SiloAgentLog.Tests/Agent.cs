@@ -50,6 +50,17 @@ namespace AppAccessLog.Tests
             get { return At(Home, () => LogReader.AF_EVENT_LOG); }
         }
 
+        // Appends as the log's own writer would. Mono keeps the sharing of a file's first opener for
+        // as long as any handle stays open, so File.AppendAllText's FileShare.Read, met by a watcher
+        // still reading, would refuse the reader its own truncation.
+        public static void Append(string path, string text)
+        {
+            using (var log = new StreamWriter(new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite)))
+            {
+                log.Write(text);
+            }
+        }
+
         public static void WriteConfig(string path, params Log[] logs)
         {
             using (var fs = File.Create(path))

@@ -18,7 +18,7 @@ namespace AppAccessLog.Tests
             var ise = Agent.Field<Dictionary<string, LogFileInfo>>(watcher, "LogFileDict").Values
                 .Where(info => info.LogType == Log.Type.ISE1_TXN_LOG).ToList();
             Assert.NotEmpty(ise);
-            File.WriteAllText(Agent.Logs("ise1.log"), "read\n");
+            Agent.Append(Agent.Logs("ise1.log"), "read\n");
             ise.ForEach(info => info.LastFileSize = 5);
 
             watcher.TruncateTxnLogs();
