@@ -23,6 +23,8 @@ namespace AppAccessLog
 
         private bool remonitor = false;
 
+        private List<FileSystemWatcher> watchers = new List<FileSystemWatcher>();
+
         public DirectoryFileChangeWatcher()
             : this(false)
         {
@@ -606,6 +608,7 @@ namespace AppAccessLog
 
             // Begin watching.
             watcher.EnableRaisingEvents = true;
+            watchers.Add(watcher);
         }
 
         // Begin watching.
@@ -622,6 +625,15 @@ namespace AppAccessLog
                     WatchDirectoryFilesSetup(directoryPath, baseName);
                 }
             }
+        }
+        // Stop watching, so a watcher that is replaced raises no more events.
+        public void StopWatch()
+        {
+            foreach (var watcher in watchers)
+            {
+                watcher.Dispose();
+            }
+            watchers.Clear();
         }
         #region Truncate
         public void TruncateTxnLogs()

@@ -334,6 +334,10 @@ namespace AppAccessLog
             // Watch for file changes - only if we have file(s) to watch
             if (LogFileList.Count > 0)
             {
+                if (fileWatcher != null)
+                {
+                    fileWatcher.StopWatch();
+                }
                 fileWatcher = new DirectoryFileChangeWatcher(remonitor);
                 if (!fileWatcher.AddFilesToWatchList(LogFileList))
                 {

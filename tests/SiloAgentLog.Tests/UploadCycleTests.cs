@@ -40,6 +40,9 @@ namespace AppAccessLog.Tests
 
             File.AppendAllText(Agent.Home + "late/late.log", "after\n");
             Assert.Equal(new[] { "after" }, Agent.Queued(reader.LogFileList.Single(log => log.id == 4).Queue, 1));
+            // The watcher replaced by the re-monitor no longer queues lines too.
+            Agent.Append(Agent.Logs("app.log"), "keep after\n");
+            Assert.Equal(new[] { "keep after" }, Agent.Queued(app, 1));
         }
     }
 }
