@@ -20,12 +20,13 @@ namespace AppAccessLog.Tests
             Assert.NotEmpty(ise);
             Agent.Append(Agent.Logs("ise1.log"), "read\n");
             ise.ForEach(info => info.LastFileSize = 5);
+            string app = File.ReadAllText(Agent.Logs("app.log"));
 
             watcher.TruncateTxnLogs();
 
             Assert.Equal(0, new FileInfo(Agent.Logs("ise1.log")).Length);
             Assert.All(ise, info => Assert.Equal(0, info.LastFileSize));
-            Assert.Equal("old\n", File.ReadAllText(Agent.Logs("app.log")));
+            Assert.Equal(app, File.ReadAllText(Agent.Logs("app.log")));
         }
     }
 }
