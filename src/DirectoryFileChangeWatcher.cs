@@ -19,7 +19,7 @@ namespace AppAccessLog
     /// </summary>
     public class DirectoryFileChangeWatcher
     {
-        private System.Collections.Generic.Dictionary<String, LogFileInfo> LogFileDict;
+        private System.Collections.Concurrent.ConcurrentDictionary<String, LogFileInfo> LogFileDict;
 
         private bool remonitor = false;
 
@@ -35,18 +35,20 @@ namespace AppAccessLog
             this.remonitor = remonitor;
             // Keys compare case-insensitively, so a path raised by an event in a different case
             // still finds the entry made from configuration.
-            this.LogFileDict = new System.Collections.Generic.Dictionary<String, LogFileInfo>(StringComparer.OrdinalIgnoreCase);
+            // Watcher events and file workers use it from other threads, so it is a concurrent one.
+            this.LogFileDict = new System.Collections.Concurrent.ConcurrentDictionary<String, LogFileInfo>(StringComparer.OrdinalIgnoreCase);
         }
 
         public bool FilterFileLog(String filePath, String message)
         {
             // confirm it contains the file path
             // and the filter matches with the file path
-            if (this.LogFileDict.ContainsKey(filePath))
+            LogFileInfo logFileInfo = null;
+            if (this.LogFileDict.TryGetValue(filePath, out logFileInfo))
             {
                 // Only paths already in the dictionary are checked; an unknown path drops the line
                 // rather than forwarding it unfiltered.
-                return AFUtils.DoesStringMatch(message, this.LogFileDict[filePath].Filter);
+                return AFUtils.DoesStringMatch(message, logFileInfo.Filter);
             }
             else
             {
@@ -116,14 +118,14 @@ namespace AppAccessLog
             if (bom[0] == 0xfe && bom[1] == 0xff) return Encoding.BigEndianUnicode; //UTF-16BE
             // Tested after the UTF-16 checks, so a file starting with 0xFF 0xFE is always taken as
             // UTF-16LE.
-            if (bom[0] == 0 && bom[1] == 0 && bom[2] == 0xfe && bom[3] == 0xff) return Encoding.UTF32;
+            if (bom[0] == 0 && bom[1] == 0 && bom[2] == 0xfe && bom[3] == 0xff) return new UTF32Encoding(true, true); //UTF-32BE
             return Encoding.Default;
         }
         // ThreadPool via QueueUserWorkItem.
         public void LogFileWorkerProc(Object arg)
         {
             // A locked file is retried up to five times with 50 ms pauses; if every try fails,
-            // count stays 0 and the saved position resets to the start.
+            // the saved position is kept for the next event.
             int retry = 0;
             bool success = false;
             var count = (long)0;
@@ -206,7 +208,10 @@ namespace AppAccessLog
                 }
 
                 // Save the current file size.
-                logFileInfo.LastFileSize = count;
+                if (success)
+                {
+                    logFileInfo.LastFileSize = count;
+                }
                 using (StringReader reader = new StringReader(lines))
                 {
                     String line;
@@ -306,10 +311,10 @@ namespace AppAccessLog
                 }
             }
 
-            // Keys are collected first because removing during enumeration of a Dictionary throws.
+            // Keys are collected first, then removed.
             foreach (var key in removeKeys)
             {
-                this.LogFileDict.Remove(key);
+                this.LogFileDict.TryRemove(key, out _);
             }
         }
 
@@ -430,7 +435,7 @@ namespace AppAccessLog
             {
                 LogFileInfo logFileInfo = new LogFileInfo(filePath, size, filter,
                     watch, queue, logType);
-                this.LogFileDict.Add(filePath, logFileInfo);
+                this.LogFileDict.TryAdd(filePath, logFileInfo);
             }
         }
         public void AddRunTimeFileEntry(String filePath, String filter, Boolean watch, ConcurrentQueue<dorvofen.LogEvent> queue, dorvofen.Log.Type logType)
@@ -460,7 +465,7 @@ namespace AppAccessLog
             {
                 LogFileInfo logFileInfo = new LogFileInfo(filePath, size, filter,
                     watch, queue, logType);
-                this.LogFileDict.Add(filePath, logFileInfo);
+                this.LogFileDict.TryAdd(filePath, logFileInfo);
             }
             else
             {
@@ -497,7 +502,7 @@ namespace AppAccessLog
                 LogFileInfo logFileInfo = new LogFileInfo(filePath, 0, filter,
                     true, queue, logType);
                 Tracer.DbgPrint("AddDirectoryEntry: " + filePath);
-                this.LogFileDict.Add(filePath, logFileInfo);
+                this.LogFileDict.TryAdd(filePath, logFileInfo);
                 // find all the files that match the filter
                 // bootstrap from files in the directory that match the filter and add them to the file info dictionary
                 var matchingFiles = Directory.GetFiles(directoryPath, baseName, SearchOption.TopDirectoryOnly);
@@ -554,7 +559,7 @@ namespace AppAccessLog
                 }
                 else
                 {
-                    LogFileDict.Remove(filePath);
+                    LogFileDict.TryRemove(filePath, out logFileInfo);
                 }
             }
         }

@@ -128,7 +128,7 @@ namespace AppAccessLog
                     throw new FileNotFoundException("log config doesn't exist: " + ConfigPath);
                 }
 
-                using (FileStream fs = File.Open(ConfigPath, FileMode.Open))
+                using (FileStream fs = File.Open(ConfigPath, FileMode.Open, FileAccess.Read))
                 {
                     config_list = ProtoBuf.Serializer.Deserialize<List<Log>>(fs);
                 }
@@ -172,7 +172,7 @@ namespace AppAccessLog
             // If we already read this, we don't need to duplicate reading it
             foreach (var x in EventList)
             {
-                if (x.source == logEntry.source)
+                if (string.Compare(x.source, logEntry.source, true) == 0)
                 {
                     return;
                 }

@@ -91,7 +91,7 @@ namespace AppAccessLog.Logger
 
         public static void DbgPrint(String msg, object arg0, int frame = 1)
         {
-            DbgPrint(String.Format(msg, arg0), frame);
+            DbgPrint(String.Format(msg, arg0), frame + 1);
         }
         public static void DbgPrint(String msg, int frame = 1)
         {
@@ -105,7 +105,7 @@ namespace AppAccessLog.Logger
 
         public static void LogPrint(String msg, object arg0, int frame = 1)
         {
-            LogPrint(String.Format(msg, arg0), frame);
+            LogPrint(String.Format(msg, arg0), frame + 1);
         }
         public static void LogPrint(String msg, int frame = 1)
         {

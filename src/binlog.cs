@@ -331,23 +331,32 @@ namespace AppAccessLog
 			String fmt_evt_msg = "";
 
 			// however many logs are filtered to this here event type
-			foreach (dorvofen.Log log in LogList)
+			try
 			{
-				if (string.Compare(log.source, evt.EventRecord.LogName, true) == 0)
+				foreach (dorvofen.Log log in LogList)
 				{
-					// Formats the message once, on the first matching log, and reuses it. A null
-					// or empty result is formatted again for the next log.
-					if (String.IsNullOrEmpty(fmt_evt_msg))
+					if (string.Compare(log.source, evt.EventRecord.LogName, true) == 0)
 					{
-						fmt_evt_msg = evt.EventRecord.FormatDescription();
-					}
+						// Formats the message once, on the first matching log, and reuses it. A null
+						// or empty result is formatted again for the next log.
+						if (String.IsNullOrEmpty(fmt_evt_msg))
+						{
+							fmt_evt_msg = evt.EventRecord.FormatDescription();
+						}
 
-					if (FilterEvent(log, evt.EventRecord, fmt_evt_msg))
-					{
-						return;
+						if (FilterEvent(log, evt.EventRecord, fmt_evt_msg))
+						{
+							return;
+						}
 					}
 				}
-     		}
+			}
+			catch (Exception e)
+			{
+				// An exception here would end the process from this thread pool work item: the
+				// event is dropped instead.
+				Tracer.DbgPrint("exception: " + e.ToString(), 1);
+			}
 		}
 
 		private void OnEntryWritten(Object sender, EventRecordWrittenEventArgs e)
@@ -385,7 +394,7 @@ namespace AppAccessLog
 			}
 			catch (Exception e)
 			{
-				Tracer.DbgPrint("exception: " + e.ToString(), 1);
+				Evtlogger.EventWarn(e.GetType().Name + ": could not watch event log " + logname);
 			}
 		}
 

@@ -182,7 +182,6 @@ namespace AppAccessLog.Utils
         {
             private T[] theArray;
             private uint i;
-            private bool needsDisposing;
 
             /// <summary>
             /// Constructor.
@@ -194,7 +193,6 @@ namespace AppAccessLog.Utils
             {
                 this.theArray = array;
                 this.i = 0;
-                this.needsDisposing = (typeof(IDisposable).IsAssignableFrom(typeof(T)));
             }
 
             /// <summary>
@@ -239,15 +237,7 @@ namespace AppAccessLog.Utils
             /// </summary>
             public void Dispose()
             {
-                // Disposing the enumerator disposes every item in the snapshot, which the queue
-                // still holds.
-                if (this.needsDisposing)
-                {
-                    foreach (T item in this.theArray)
-                    {
-                        (item as IDisposable).Dispose();
-                    }
-                }
+                // The items in the snapshot still belong to the queue, so none of them is disposed.
             }
 
             /// <summary>

@@ -18,7 +18,7 @@ namespace AppAccessLog.Wildcard
                 {
                     case '*':
                         // This translates nicely to regex
-                        builder.Append(".+");
+                        builder.Append(".*");
                         break;
 
                     case '?':

@@ -15,12 +15,12 @@ namespace AppAccessLog.Tests
     {
         [Theory]
         [InlineData("web*.log", "web1.log", true)]
-        [InlineData("web*.log", "web.log", false)]
+        [InlineData("web*.log", "web.log", true)]
         [InlineData("web?.log", "web12.log", false)]
         [InlineData("web?.log", "webA.log", true)]
         [InlineData("web.log", "webxlog", false)]
         [InlineData("web.log", "old-web.log.1", true)]
-        public void WildcardStarIsOneOrMoreQuestionIsOneOthersLiteralUnanchored(string pattern, string name, bool match)
+        public void WildcardStarIsAnyRunQuestionIsOneOthersLiteralUnanchored(string pattern, string name, bool match)
         {
             Assert.Equal(match, new AppAccessWildcard(pattern).IsMatch(name));
         }
@@ -109,6 +109,14 @@ namespace AppAccessLog.Tests
             }
             Assert.Equal(new[] { 1, 2 }, seen);
             Assert.Equal(new[] { 1, 2, 10, 20 }, new[] { queue.Dequeue(), queue.Dequeue(), queue.Dequeue(), queue.Dequeue() });
+
+            // Items the queue still holds stay usable after a loop over it.
+            var streams = new ConcurrentQueue<MemoryStream>();
+            streams.Enqueue(new MemoryStream());
+            foreach (MemoryStream stream in streams)
+            {
+            }
+            Assert.True(streams.Peek().CanRead);
         }
 
         [Theory]

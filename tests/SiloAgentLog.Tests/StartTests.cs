@@ -58,7 +58,7 @@ namespace AppAccessLog.Tests
         }
 
         [Fact]
-        public void TestConfRedirectsTheConfigAndBadRegexEntriesAreSkipped()
+        public void TestConfRedirectsTheConfigAndBadRegexOrRepeatedEventEntriesAreSkipped()
         {
             string home = Agent.NewHome();
             string config = home + "other.conf";
@@ -67,7 +67,8 @@ namespace AppAccessLog.Tests
                 new Log(1, 10, Log.Type.FILE) { source = home + "logs/bad.log", filter = "(" },
                 new Log(2, 10, Log.Type.EVENTLOG) { source = "System", filter = "[" },
                 new Log(3, 10, Log.Type.FILE) { source = home + "logs/good.log", filter = "ok" },
-                new Log(4, 10, Log.Type.EVENTLOG) { source = "Application" });
+                new Log(4, 10, Log.Type.EVENTLOG) { source = "Application" },
+                new Log(5, 10, Log.Type.EVENTLOG) { source = "application" });
 
             LogReader reader = Agent.SecondReaderAt(home);
 

@@ -15,7 +15,7 @@ namespace AppAccessLog.Tests
             Assert.Contains(reader.LogFileList, log => log.type == Log.Type.ISE1_TXN_LOG);
 
             var watcher = Agent.Field<DirectoryFileChangeWatcher>(reader, "fileWatcher");
-            var ise = Agent.Field<Dictionary<string, LogFileInfo>>(watcher, "LogFileDict").Values
+            var ise = Agent.Field<IDictionary<string, LogFileInfo>>(watcher, "LogFileDict").Values
                 .Where(info => info.LogType == Log.Type.ISE1_TXN_LOG).ToList();
             Assert.NotEmpty(ise);
             Agent.Append(Agent.Logs("ise1.log"), "read\n");
