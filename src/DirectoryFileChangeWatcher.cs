@@ -167,7 +167,7 @@ namespace AppAccessLog
                                 Tracer.DbgPrint("Truncated: " + logFileInfo.FilePath + "curpos: " + fs.Position);
                                 // The file was truncated. A small file is read again from the
                                 // start; for a larger one we skip to its end and tail from there.
-                                if (count < Constants.SL_DEFAULT_MAX_NEW_FILE_SIZE_KIB)
+                                if (count < Constants.SL_DEFAULT_MAX_NEW_FILE_SIZE_BYTES)
                                 {
                                     fs.Position = 0;
                                 }
@@ -446,7 +446,7 @@ namespace AppAccessLog
                 FileInfo fileInfo = new FileInfo(filePath);
                 // New files under 102400 bytes are read from the start; larger ones are tailed
                 // from their current end.
-                if (fileInfo.Length < 102400)
+                if (fileInfo.Length < Constants.SL_DEFAULT_MAX_NEW_FILE_SIZE_BYTES)
                 {
                     size = 0;
                 }

@@ -3,7 +3,7 @@ namespace AppAccessLog
 {
     static class Constants
     {
-        public const int SL_DEFAULT_MAX_NEW_FILE_SIZE_KIB = 102400;
+        public const int SL_DEFAULT_MAX_NEW_FILE_SIZE_BYTES = 102400;
     }
 }
 
