@@ -80,9 +80,8 @@ namespace AppAccessLog
             logEvent.time = (uint)AFUtils.ConvertToTimeStamp(timestamp);
             logEvent.classifier = null;
 
-            var baseName = filePath;
             LogFileInfo logFileInfo = null;
-            if (this.LogFileDict.TryGetValue(baseName, out logFileInfo))
+            if (this.LogFileDict.TryGetValue(filePath, out logFileInfo))
             {
                 // The lock is on the queue object itself, not on its internal sync object, so it
                 // only excludes other code that also locks the queue instance.
@@ -94,7 +93,7 @@ namespace AppAccessLog
             else
             {
                 // did not find the entry            
-                Tracer.DbgPrint("No entry found for " + baseName);
+                Tracer.DbgPrint("No entry found for " + filePath);
             }
 
         }
@@ -128,7 +127,7 @@ namespace AppAccessLog
             // the saved position is kept for the next event.
             int retry = 0;
             bool success = false;
-            var count = (long)0;
+            long count = 0;
 
             var lines = "";
             LogFileInfo logFileInfo = (LogFileInfo)arg;
@@ -244,8 +243,6 @@ namespace AppAccessLog
 
         private void OnLogFileChanged(string watcherpath, string fullPath)
         {
-            var directoryPath = Path.GetDirectoryName(fullPath);
-
             // A file first seen by a Changed event is added only if it falls under a known watcher
             // pattern.
             if (!LogFileDict.ContainsKey(fullPath))
@@ -440,7 +437,7 @@ namespace AppAccessLog
         }
         public void AddRunTimeFileEntry(String filePath, String filter, Boolean watch, ConcurrentQueue<dorvofen.LogEvent> queue, dorvofen.Log.Type logType)
         {
-            var size = (long)0;
+            long size = 0;
             try
             {
                 FileInfo fileInfo = new FileInfo(filePath);
@@ -477,10 +474,9 @@ namespace AppAccessLog
             // find out if the watcherpath matches with the filter criteria we are looking for
             // This is because directory watching can be for the whole directory, which does not always
             // work. In these cases, we need to filter for the proper files we are interested in.
-            LogFileInfo logFileInfo = null;
-            if (LogFileDict.TryGetValue(watcherpath, out logFileInfo))
+            LogFileInfo parentInfo = null;
+            if (LogFileDict.TryGetValue(watcherpath, out parentInfo))
             {
-                LogFileInfo parentInfo = LogFileDict[watcherpath];
                 var baseName = Path.GetFileName(parentInfo.FilePath);
                 var fileName = Path.GetFileName(filePath);
 

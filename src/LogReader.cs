@@ -306,17 +306,12 @@ namespace AppAccessLog
         /// <param name="EventQueueDict"></param>
         private void StartMonitorEvents(Dictionary<string, ConcurrentQueue<LogEvent>> EventQueueDict)
         {
-            int i = 0;
-            ConcurrentQueue<LogEvent>[] log_queues = null;
-
             // Create event log threads
             if (EventList.Count > 0)
             {
-                log_queues = new ConcurrentQueue<LogEvent>[EventList.Count];
-                foreach (var queue in EventList)
+                foreach (var log in EventList)
                 {
-                    log_queues[i] = new ConcurrentQueue<LogEvent>();
-                    EventQueueDict.Add(queue.source, log_queues[i++]);
+                    EventQueueDict.Add(log.source, new ConcurrentQueue<LogEvent>());
                 }
 
                 // setup event handler/listener
@@ -389,7 +384,6 @@ namespace AppAccessLog
             foreach (LogInfo Log in LogFileList)
             {
                 int dequeue_cnt = 0;
-                string path = Log.source;
                 ConcurrentQueue<LogEvent> Queue = Log.Queue;
                 LogMessage logMessage = new LogMessage();
                 int queue_limit = Log.limit;
@@ -442,7 +436,7 @@ namespace AppAccessLog
             }
             catch (Exception e)
             {
-                Evtlogger.EventWarn("SiloAgentLogReader is already running: " + e.GetType()?.ToString());
+                Evtlogger.EventWarn("SiloAgentLogReader is already running: " + e.GetType().ToString());
                 return true;
             }
             if (!created)

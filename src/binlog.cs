@@ -77,8 +77,7 @@ namespace AppAccessLog
 			{
 				// Returns null when the key or value is missing. A value that is not a string
 				// throws on the cast and also ends as null.
-				string value = (string)Registry.GetValue(AppAccessStrings.af_reg_path, name, null);
-				return value;
+				return (string)Registry.GetValue(AppAccessStrings.af_reg_path, name, null);
 			}
 			catch (Exception e)
 			{

@@ -28,7 +28,7 @@ namespace AppAccessLog.Wildcard
 
                     default:
                         // Every other character is escaped, so dots in file names match literally.
-                        builder.Append(Regex.Escape(wildcard[i].ToString()));
+                        builder.Append(Regex.Escape(ch.ToString()));
                         break;
                 }
             }
