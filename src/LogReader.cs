@@ -214,13 +214,13 @@ namespace AppAccessLog
             if (!File.Exists(path))
             {
                 Tracer.DbgPrint(string.Format("Creating empty log for {0}", path));
-                FileSecurity QueueFileSecurity = new FileSecurity();
+                FileSecurity logFileSecurity = new FileSecurity();
 
-                QueueFileSecurity.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User, FileSystemRights.FullControl, AccessControlType.Allow));
-                QueueFileSecurity.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.Write, AccessControlType.Allow));
+                logFileSecurity.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User, FileSystemRights.FullControl, AccessControlType.Allow));
+                logFileSecurity.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.Write, AccessControlType.Allow));
                 try
                 {
-                    using (FileStream FileStream = File.Create(path, 4096, FileOptions.None, QueueFileSecurity))
+                    using (FileStream fs = File.Create(path, 4096, FileOptions.None, logFileSecurity))
                     {
                     }
                 }
@@ -354,57 +354,57 @@ namespace AppAccessLog
             {
                 int dequeue_cnt = 0;
                 string source = EventQueue.Key;
-                Queue<LogEvent> Queue = EventQueue.Value;
+                Queue<LogEvent> queue = EventQueue.Value;
                 LogMessage logMessage = new LogMessage();
 
                 Log eventLog = EventList.Find(lg => lg.source == source);
                 int queue_limit = eventLog.limit;
 
-                Tracer.DbgPrint("Event queue count " + Queue.Count);
+                Tracer.DbgPrint("Event queue count " + queue.Count);
                 logMessage.log = eventLog.id;
 
                 // Dequeue up to queue_limit, or until we've depleted the queue
-                while ((Queue.Count != 0) && (queue_limit > dequeue_cnt++))
+                while ((queue.Count != 0) && (queue_limit > dequeue_cnt++))
                 {
-                    LogEvent logEvent = Queue.Dequeue();
+                    LogEvent logEvent = queue.Dequeue();
                     logMessage.events.Add(logEvent);
                 }
                 log_upload.messages.Add(logMessage);
 
                 // Queue limit reached, discard the rest to prevent excessive backup/memory use
-                if (Queue.Count > 0)
+                if (queue.Count > 0)
                 {
-                    Tracer.DbgPrint("Event queue discarded " + Queue.Count);
-                    Queue.Clear();
+                    Tracer.DbgPrint("Event queue discarded " + queue.Count);
+                    queue.Clear();
                 }
             }
         }
         private void ReadFileLogQueue(LogUpload log_upload)
         {
-            foreach (LogInfo Log in LogFileList)
+            foreach (LogInfo logInfo in LogFileList)
             {
                 int dequeue_cnt = 0;
-                ConcurrentQueue<LogEvent> Queue = Log.Queue;
+                ConcurrentQueue<LogEvent> queue = logInfo.Queue;
                 LogMessage logMessage = new LogMessage();
-                int queue_limit = Log.limit;
+                int queue_limit = logInfo.limit;
 
-                Tracer.DbgPrint("File " + Log.source + " queue.count " + Queue.Count);
+                Tracer.DbgPrint("File " + logInfo.source + " queue.count " + queue.Count);
 
-                logMessage.log = Log.id;
+                logMessage.log = logInfo.id;
 
                 // Dequeue up to queue_limit, until we've depleted the queue
-                while ((Queue.Count != 0) && (queue_limit > dequeue_cnt++))
+                while ((queue.Count != 0) && (queue_limit > dequeue_cnt++))
                 {
-                    LogEvent logEvent = Queue.Dequeue();
+                    LogEvent logEvent = queue.Dequeue();
                     logMessage.events.Add(logEvent);
                 }
                 log_upload.messages.Add(logMessage);
 
                 // Queue limit reached, discard the rest to prevent excessive backup/memory use
-                if (Queue.Count > 0)
+                if (queue.Count > 0)
                 {
-                    Tracer.DbgPrint("File " + Log.source + " queue discarded" + Queue.Count);
-                    Queue.Clear();
+                    Tracer.DbgPrint("File " + logInfo.source + " queue discarded" + queue.Count);
+                    queue.Clear();
                 }
             }
         }

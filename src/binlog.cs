@@ -238,8 +238,8 @@ namespace AppAccessLog
 				// '?' matches one character each, so only fully stamped names are counted, not the
 				// temporary "_" ones.
 				string bin_log_filter = "evlerio-????-??-??-H??-M??-S??-US??????.*";
-				uint retVal = 0;
-				long retVal2 = 0;
+				uint fileCount = 0;
+				long totalBytes = 0;
 				// Throws if the data folder is missing. AvailableDiskSpace calls this outside its
 				// try, so the exception reaches its caller.
 				string[] files = Directory.GetFiles(data_fpath, bin_log_filter, SearchOption.TopDirectoryOnly);
@@ -248,14 +248,14 @@ namespace AppAccessLog
 					try
 					{
 						FileInfo fi = new FileInfo(filename);
-						retVal2 += fi.Length;
-						retVal++;
+						totalBytes += fi.Length;
+						fileCount++;
 					}
 					catch
 					{
 					}
 				}
-				return new DataDiskUsage(retVal, retVal2);
+				return new DataDiskUsage(fileCount, totalBytes);
 			}
 		}
 	}
